@@ -9,10 +9,10 @@ public interface IAdbService
     Task StartAsync();
 
     /// <summary>adb connect ip:port.</summary>
-    Task<(bool ok, string message)> ConnectAsync(string ip, int port);
+    Task<(bool Ok, string Message)> ConnectAsync(string ip, int port);
 
     /// <summary>adb pair ip:pairingPort &lt;6-digit code&gt; (Wireless Debugging pairing; port changes every session).</summary>
-    Task<(bool ok, string message)> PairAsync(string ip, int pairPort, string code);
+    Task<(bool Ok, string Message)> PairAsync(string ip, int pairPort, string code);
 
     /// <summary>
     /// Takes the same ip and port pair used for connecting, which identifies the transport.
@@ -35,5 +35,5 @@ public interface IAdbService
     /// <summary>
     /// Path of the bundled adb executable that the other members run.
     /// </summary>
-    string AdbPath { get; }
+    string? AdbPath { get; }
 }
