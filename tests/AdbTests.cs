@@ -14,13 +14,29 @@ public sealed class AdbTests(TvFixture fixture)
     }
 
     [Fact]
+    public void ChoosingAdbStartsTheServerAndSwitchesTheModeTexts()
+    {
+        var vm = Setup.NewViewModel(out _);
+        Assert.False(vm.IsVolumeInfoEnabled);
+        var changed = new List<string?>();
+        vm.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        vm.ConnectionMode = ConnectionMode.Adb;
+        Assert.True(vm.IsVolumeInfoEnabled);
+        Assert.Superset(new HashSet<string?> { nameof(vm.ModeHint), nameof(vm.PairLabel), nameof(vm.PairButtonContent),
+            nameof(vm.PairBoxToolTip), nameof(vm.IsVolumeInfoEnabled), nameof(vm.AdbStatus) }, changed.ToHashSet());
+    }
+
+    [Fact]
     public async Task ConnectSendsKeysAndSanitizedTextThenDisconnects()
     {
         var vm = NewAdbViewModel();
         await vm.ConnectCommand.ExecuteAsync(null);
         Assert.True(vm.IsConnected, vm.Status);
 
+        int? flashed = null;
+        vm.KeyPressed += keyCode => flashed = keyCode;
         await vm.SendKeyCommand.ExecuteAsync(KeyCodeMapper.DpadUp);
+        Assert.Equal(KeyCodeMapper.DpadUp, flashed);
         vm.TextToSend = "a b$";
         await vm.SendTextCommand.ExecuteAsync(null);
         Assert.Contains("shell:input keyevent 19", fixture.Tv.Received);

@@ -20,6 +20,11 @@ public sealed class ScanTests
         Assert.Equal(" (TLS-Pairing nötig)", tv.PairingHint);
         Assert.Equal("1 Gerät(e) gefunden.", vm.Status);
 
+        vm.IpAddress = string.Empty;
+        vm.SelectedDevice = tv;
+        await vm.ConnectCommand.ExecuteAsync(null);
+        Assert.StartsWith("PIN-Anzeige am Fire TV angefordert", vm.Status);
+
         await vm.ScanDevicesCommand.ExecuteAsync(null);
         Assert.Empty(vm.Devices);
         Assert.StartsWith("Keine Fire TVs gefunden.", vm.Status);
