@@ -19,7 +19,8 @@ namespace AdvancedSharpAdbClient
         {
             try
             {
-                new AdbClient("127.0.0.1", 5037).QueryAsync("host:version").GetAwaiter().GetResult();
+                // Off the caller's thread, so a UI thread that waits here cannot deadlock.
+                Task.Run(() => new AdbClient("127.0.0.1", 5037).QueryAsync("host:version")).GetAwaiter().GetResult();
                 return;
             }
             catch (Exception ex) when (path is null)
