@@ -40,11 +40,7 @@ public sealed class StandInTv(string pin, string pairingCode, string address = "
         _rest = builder.Build();
         _rest.MapGet("/", () => Results.Ok());
         _rest.MapPost("/apps/FireTVRemote", () => Keep("wake"));
-        _rest.MapPost("/v1/FireTV/pin/display", () =>
-        {
-            Keep($"pin display: {pin}");
-            return Results.Ok();
-        });
+        _rest.MapPost("/v1/FireTV/pin/display", () => Keep($"pin display: {pin}"));
         _rest.MapPost("/v1/FireTV/pin/verify", async (HttpRequest request) =>
         {
             using var body = await JsonDocument.ParseAsync(request.Body);
