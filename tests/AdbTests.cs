@@ -32,6 +32,8 @@ public sealed class AdbTests(TvFixture fixture)
         var vm = NewAdbViewModel();
         await vm.ConnectCommand.ExecuteAsync(null);
         Assert.True(vm.IsConnected, vm.Status);
+        await vm.ConnectCommand.ExecuteAsync(null);
+        Assert.True(vm.IsConnected, vm.Status);
 
         int? flashed = null;
         vm.KeyPressed += keyCode => flashed = keyCode;

@@ -62,8 +62,9 @@ public sealed class AdbService : IAdbService
         {
             var result = await Client.ConnectAsync(ip, port);
             // Success is judged from the server's reply text, because ConnectAsync returns a
-            // message and not a status.
-            var ok = result.StartsWith("connected", StringComparison.OrdinalIgnoreCase);
+            // message and not a status. A device the server already holds counts as connected.
+            var ok = result.StartsWith("connected", StringComparison.OrdinalIgnoreCase)
+                     || result.StartsWith("already connected", StringComparison.OrdinalIgnoreCase);
             return (ok, result);
         }
         catch (Exception ex)

@@ -108,8 +108,7 @@ public sealed class StandInTv(string pin, string pairingCode, string address = "
                 await ReplyAsync(stream, "OKAY", "0029");
                 break;
             case "connect" when target == Serial:
-                _connected[target] = true;
-                await ReplyAsync(stream, "OKAY", $"connected to {target}");
+                await ReplyAsync(stream, "OKAY", _connected.TryAdd(target, true) ? $"connected to {target}" : $"already connected to {target}");
                 break;
             case "connect":
                 await ReplyAsync(stream, "OKAY", $"failed to connect to {target}");
