@@ -73,15 +73,21 @@ public static class AdbBinaryLocator
     }
 
     /// <summary>
-    /// This checks only whether the signer's subject name contains "Google". Files that are
-    /// unsigned or unreadable return false.
+    /// The signer's certificate must chain to a trusted root and its subject name must contain
+    /// "Google". Files that are unsigned or unreadable return false.
     /// </summary>
     private static bool IsSignedByGoogle(string path)
     {
         try
         {
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
-            return cert.SubjectName.Name.Contains("Google", StringComparison.OrdinalIgnoreCase);
+            using var chain = new X509Chain();
+            // Revocation is not queried and an expired signer is accepted, as a timestamped
+            // signature stays valid after its certificate ends.
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;
+            return chain.Build(cert)
+                   && cert.SubjectName.Name.Contains("Google", StringComparison.OrdinalIgnoreCase);
         }
         catch
         {
