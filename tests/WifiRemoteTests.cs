@@ -89,6 +89,7 @@ public sealed class WifiRemoteTests(TvFixture fixture)
         var vm = Setup.NewViewModel(out _, """{"PinnedCerts":{"127.0.0.1":"00"}}""");
         var pinsShown = fixture.Tv.Received.Count(r => r.StartsWith("pin display"));
         await vm.ConnectCommand.ExecuteAsync(null);
+        Assert.DoesNotContain("angefordert", vm.Status);
         vm.PairCode = TvFixture.Pin;
         await vm.PairAndConnectCommand.ExecuteAsync(null);
         Assert.False(vm.IsConnected);

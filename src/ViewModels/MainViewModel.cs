@@ -460,7 +460,11 @@ public partial class MainViewModel : ObservableObject
                 ApplyRestResult(message);
             }
 
-            await _rest.RequestPinAsync(ip, "FireControl");
+            if (!await _rest.RequestPinAsync(ip, "FireControl"))
+            {
+                Status = $"PIN-Anzeige an {ip} fehlgeschlagen. Bitte erneut verbinden.";
+                return;
+            }
             Status = "PIN-Anzeige am Fire TV angefordert. Bitte den 4-stelligen PIN unten eingeben und bestätigen.";
         });
     }
