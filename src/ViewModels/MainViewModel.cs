@@ -565,7 +565,7 @@ public partial class MainViewModel : ObservableObject
             LastIpAddress = ip,
             LastMode = IsWifiMode ? nameof(ConnectionMode.WifiRemote) : nameof(ConnectionMode.Adb),
             ClientToken = _rest.Token,
-            TokenIpAddress = _rest.Token == null ? null : ip,
+            TokenIpAddress = _rest.Token == null ? null : _tokenIpAddress,
             PinnedCerts = new Dictionary<string, string>(_rest.GetCertPins())
         });
     }
