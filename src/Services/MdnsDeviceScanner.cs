@@ -77,7 +77,7 @@ public sealed class MdnsDeviceScanner : IDeviceScanner
                     }
                 }
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 // Cancellation is passed on, while other resolver errors only skip the current
                 // service.

@@ -27,6 +27,7 @@ public partial class MainViewModel : ObservableObject
     private readonly IDeviceScanner _scanner;
     private readonly FireTvRestClient _rest;
     private DateTime _lastSend = DateTime.MinValue;
+    private int _runningOperations;
 
     // IP-Adresse des Fire TV, zu dem der aktuelle Client-Token gehört.
     // Der Token wird nur an diese IP gesendet.
@@ -624,7 +625,8 @@ public partial class MainViewModel : ObservableObject
     private async Task RunSafeAsync(string operation, Func<Task> action)
     {
         // IsBusy disables connect, pair, disconnect and scan while an operation runs. The finally
-        // block resets it even when the operation throws.
+        // block resets it once the last running operation ends, even when one throws.
+        _runningOperations++;
         IsBusy = true;
         try
         {
@@ -647,7 +649,7 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            IsBusy = --_runningOperations > 0;
         }
     }
 }
