@@ -34,9 +34,9 @@ public partial class MainWindow : Window
         Closing += OnClosing;
 
         // The hotkey can fire off the UI thread, so it is marshalled to the dispatcher before the
-        // view model is used. 85 is the play/pause key code that gets sent.
+        // view model is used.
         _hotkeys.PlayPausePressed += () => Application.Current.Dispatcher.BeginInvoke(() =>
-            _vm.SendKey(85));
+            _vm.SendKey(KeyCodeMapper.PlayPause));
 
         _vm.PropertyChanged += OnVmPropertyChanged;
         // KeyPressed may be raised from a worker thread, and touching a button brush has to happen

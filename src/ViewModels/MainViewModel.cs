@@ -367,7 +367,7 @@ public partial class MainViewModel : ObservableObject
     /// These are the key codes the WiFi interface rejects before any request is sent. The same
     /// codes still go through unchanged in ADB mode.
     /// </summary>
-    private static bool IsWifiBlockedKey(int keyCode) => keyCode is 24 or 25 or 165;
+    private static bool IsWifiBlockedKey(int keyCode) => keyCode is KeyCodeMapper.VolumeUp or KeyCodeMapper.VolumeDown or KeyCodeMapper.Info;
 
     [RelayCommand]
     private async Task SendTextAsync()
@@ -532,9 +532,9 @@ public partial class MainViewModel : ObservableObject
                 ? await _rest.SendNavigationAsync(ip, action)
                 : keyCode switch
                 {
-                    85 => await _rest.SendMediaAsync(ip, "play", null),
-                    89 => await _rest.SendMediaAsync(ip, "scan", "back"),
-                    90 => await _rest.SendMediaAsync(ip, "scan", "forward"),
+                    KeyCodeMapper.PlayPause => await _rest.SendMediaAsync(ip, "play", null),
+                    KeyCodeMapper.Rewind => await _rest.SendMediaAsync(ip, "scan", "back"),
+                    KeyCodeMapper.FastForward => await _rest.SendMediaAsync(ip, "scan", "forward"),
                     _ => (false, "Taste wird im WiFi-Remote-Modus nicht unterstützt (per ADB verfügbar).")
                 };
             ApplyRestResult(ok ? "OK" : message);
