@@ -556,7 +556,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        Status = message.Equals("OK", StringComparison.Ordinal) ? "OK" : message;
+        Status = message;
     }
 
     private void SaveSettings(string ip)
