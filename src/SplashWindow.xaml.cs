@@ -26,13 +26,13 @@ public sealed class SplashWindow : Window
         AllowsTransparency = true;
         Background = Brushes.Transparent;
 
-        var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Vertical };
+        var panel = new StackPanel { Orientation = Orientation.Vertical };
         var title = new TextBlock
         {
             Text = "FireControl",
             FontSize = 22,
             FontWeight = FontWeights.SemiBold,
-            Foreground = System.Windows.Media.Brushes.White,
+            Foreground = Brushes.White,
         };
         _status = new TextBlock
         {
